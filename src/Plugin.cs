@@ -170,6 +170,10 @@ namespace ShadowThrottle
                 "Quality = gentle, Balanced = default, Potato = everything turned down for very weak PCs. " +
                 "Any preset except Custom OVERWRITES the detailed settings below every time the game starts; pick Custom to tune them yourself.");
             PresetEntry.SettingChanged += (s, e) => ApplyPreset();
+            LampsEnabled.SettingChanged += (s, e) => ApplySwitches();
+            SunEnabled.SettingChanged += (s, e) => ApplySwitches();
+            CastersEnabled.SettingChanged += (s, e) => ApplySwitches();
+            ShipLightsEnabled.SettingChanged += (s, e) => ApplySwitches();
             ApplyPreset();
 
             RuntimeOn = Enabled.Value;
