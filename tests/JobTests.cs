@@ -42,7 +42,6 @@ public class JobTests
     [Fact]
     public void Atlas_grows_and_the_pipeline_is_rebuilt_unless_size_0_or_no_asset()
     {
-        var before = RenderPipelineManager.currentPipeline;
         Load();
         Assert.Null(RenderPipelineManager.currentPipeline);
         Frames(1);
