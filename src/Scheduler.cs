@@ -189,8 +189,7 @@ internal class Scheduler : MonoBehaviour
         }
         else SunCache.Off();
 
-        bool whole = Plugin.New05;
-        if (whole) try
+        if (Plugin.New05) try
         {
             CasterCuller.Tick(cam);
         }
@@ -201,7 +200,7 @@ internal class Scheduler : MonoBehaviour
         }
         else CasterCuller.Off();
 
-        if (whole) try
+        if (Plugin.New05) try
         {
             ShipItemLights.Tick();
         }
